@@ -25,8 +25,8 @@ namespace JQFramework
         /// <param name="toenqueue">Object to enqueue (Can be NULL)</param>
         public new void Enqueue(T toenqueue)
         {
-            // Enqueue and Dequeue lock the same object, so the event state always matches whether
-            // the queue holds items.
+            // Enqueue, Dequeue and Clear lock the same object, so the event state always matches
+            // whether the queue holds items.
             lock (this)
             {
                 base.Enqueue(toenqueue);
@@ -57,5 +57,16 @@ namespace JQFramework
                 return base.Dequeue();
             }
         }    
+        /// <summary>
+        /// Removes all objects from the JQueue and resets the trigger.
+        /// </summary>
+        public new void Clear()
+        {
+            lock (this)
+            {
+                base.Clear();
+                Trigger.Reset();
+            }
+        }
     }
 }

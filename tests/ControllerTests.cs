@@ -134,6 +134,34 @@ namespace JQFramework.Tests
         }
 
         [Fact]
+        public void RestartedControllerRunsNewJobs()
+        {
+            JQController controller = NewController();
+            ManualResetEvent gate = new ManualResetEvent(false);
+            TestJob slow = Job("slow");
+            Action<TestJob> finish = slow.Body;
+            slow.Body = j =>
+            {
+                gate.WaitOne(TimeSpan.FromSeconds(10));
+                finish(j);
+            };
+            controller.ScheduleJob(slow);
+            controller.Start();
+            TestJob.WaitFor(() => slow.Ran);
+            controller.Pause();
+            TestJob.WaitFor(() => controller.RunStatus == JQControllerRunStatus.Paused);
+            gate.Set();
+            TestJob.WaitFor(() => controller.FinishedCount == 1);
+            controller.Stop();
+            TestJob.WaitFor(() => controller.RunStatus == JQControllerRunStatus.Stopped);
+
+            controller.Start();
+            controller.ScheduleJob(Job("next"));
+            TestJob.WaitFor(() => IndexOf("finished next") >= 0);
+            controller.Stop();
+        }
+
+        [Fact]
         public void MaxConcurrentBoundsRunningJobs()
         {
             JQController controller = NewController();

@@ -36,6 +36,10 @@ namespace JQFramework.Tests
             Assert.True(queue.Trigger.WaitOne(0));
             Assert.Equal(2, queue.Dequeue());
             Assert.False(queue.Trigger.WaitOne(0));
+            queue.Enqueue(3);
+            queue.Clear();
+            Assert.Empty(queue);
+            Assert.False(queue.Trigger.WaitOne(0));
         }
     }
 }
