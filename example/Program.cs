@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using JQFramework;
 
@@ -91,11 +95,31 @@ namespace JQFramework.Example
             controller.Start();
             done.Wait();
 
+            int count = 0;
             while (results.Count > 0)
             {
                 Console.WriteLine("Result: " + ((NumberMessage)results.Dequeue()).Number);
+                count++;
             }
             controller.Stop();
+
+            // The listener stands for the remote node that a JQNode sends its packets to.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            JQNode node = new JQNode((IPEndPoint)listener.LocalEndpoint);
+            node.Send(new JQCommand
+            {
+                CommandName = "ResultsRead",
+                CommandParams = new List<JQCommandParam> { new JQCommandParam { Name = "Count", Value = count.ToString() } }
+            });
+            node.Connect();
+            using (TcpClient remote = listener.AcceptTcpClient())
+            {
+                JQCommand command = (JQCommand)new BinaryFormatter().Deserialize(remote.GetStream());
+                Console.WriteLine("Remote node read: " + command.CommandName + " (" + command.CommandParams[0] + ")");
+                node.Disconnect();
+            }
+            listener.Stop();
         }
     }
 }

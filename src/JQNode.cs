@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.Serialization.Formatters.Binary;
 
 namespace JQFramework
 {
@@ -46,8 +47,7 @@ namespace JQFramework
         // Input and Output Packets Queues.
         private Queue<JQPacket> _input = new Queue<JQPacket>();
         /// <summary>
-        /// Send only appends here; no code shown in this class reads this queue or writes to the
-        /// stream.
+        /// Send appends here; writeoutput drains it onto the stream, in order, while connected.
         /// </summary>
         private Queue<JQPacket> _output = new Queue<JQPacket>();
 
@@ -101,9 +101,12 @@ namespace JQFramework
             SocketAsyncEventArgs _args = new SocketAsyncEventArgs();
             _args.RemoteEndPoint = _endpoint;
             _args.Completed += new EventHandler<SocketAsyncEventArgs>(socketconnected);
-            // The result of ConnectAsync is ignored; if it completes synchronously, Completed is
-            // not raised and socketconnected never runs.
-            _socket.ConnectAsync(_args);
+            // ConnectAsync returns false when it completed synchronously; Completed is then not
+            // raised, so socketconnected is called here.
+            if (!_socket.ConnectAsync(_args))
+            {
+                socketconnected(_socket, _args);
+            }
         }
 
         /// <summary>
@@ -121,19 +124,39 @@ namespace JQFramework
             _stream.Close();
             SocketAsyncEventArgs _args = new SocketAsyncEventArgs();
             _args.Completed += new EventHandler<SocketAsyncEventArgs>(socketdisconnected);
-            // The same synchronous-completion case applies: Disconnected would not fire and
-            // _connected would stay true.
-            _socket.DisconnectAsync(_args);
+            // The same synchronous-completion case applies to DisconnectAsync.
+            if (!_socket.DisconnectAsync(_args))
+            {
+                socketdisconnected(_socket, _args);
+            }
         }
 
         /// <summary>
         /// Send a packet to the remote node.
         /// </summary>
         /// <param name="packet">Packet to send.</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Send(JQPacket packet)
         {
-            // Any number of packets is accepted, including before a connection exists.
+            // Any number of packets is accepted, including before a connection exists; those are
+            // written once the connect succeeds.
             _output.Enqueue(packet);
+            writeoutput();
+        }
+
+        // Writes the queued packets to the stream while connected; synchronized with Send so that
+        // writes never interleave.
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        private void writeoutput()
+        {
+            if (_connected)
+            {
+                BinaryFormatter formatter = new BinaryFormatter();
+                while (_output.Count > 0)
+                {
+                    formatter.Serialize(_stream, _output.Dequeue());
+                }
+            }
         }
 
         // Socket Diconnected Event
@@ -166,6 +189,7 @@ namespace JQFramework
                 // _connected is true.
                 _stream = new NetworkStream(_socket);
                 _connected = true;
+                writeoutput();
 
                 if (Connected != null)
                 {

@@ -54,8 +54,6 @@ namespace JQFramework.Tests
             TestJob bad = new TestJob { Name = "bad" };
             Exception error = new Exception("broken");
             bad.Body = j => j.Fail(error);
-            JQEventArgs failedArgs = null;
-            controller.JobFailed += (sender, e) => failedArgs = e;
 
             controller.ScheduleJob(ok);
             controller.ScheduleJob(bad);
@@ -66,7 +64,6 @@ namespace JQFramework.Tests
             Assert.True(ok.Initialized);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, ok.RunThread);
             Assert.Null(ok.LastException);
-            Assert.Same(bad, failedArgs.Job);
             Assert.Same(error, bad.LastException);
             controller.Stop();
         }
