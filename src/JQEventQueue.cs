@@ -44,7 +44,7 @@ namespace JQFramework
             {
                 // Taking the last item clears the trigger so waiters block until the next Enqueue;
                 // otherwise it stays set because items remain.
-                if (Count == 1)
+                if (Count <= 1)
                 {
                     Trigger.Reset();
                 }
@@ -52,8 +52,8 @@ namespace JQFramework
                 {
                     Trigger.Set();
                 }
-                // An empty queue still throws InvalidOperationException from Queue<T>, after the
-                // trigger has been set.
+                // An empty queue still throws InvalidOperationException from Queue<T>, with the
+                // trigger reset.
                 return base.Dequeue();
             }
         }    
