@@ -378,8 +378,11 @@ namespace JQFramework
             if (job.HasDependencies)
             {
                 // Waiting jobs run only when a finished or failed job lists them; otherwise they
-                // stay here.
-                _waiting.Add(job);
+                // stay here. The scheduler thread changes this list too, so it is locked.
+                lock (_waiting)
+                {
+                    _waiting.Add(job);
+                }
             }
             else
             {
@@ -394,9 +397,12 @@ namespace JQFramework
         public void CancelJob(JQJob job)
         {
             // Pending or running jobs are unaffected; an unknown job is ignored.
-            if (_waiting.Contains(job))
+            lock (_waiting)
             {
-                _waiting.Remove(job);
+                if (_waiting.Contains(job))
+                {
+                    _waiting.Remove(job);
+                }
             }
         }
         // Scheduler thread routine
@@ -455,12 +461,15 @@ namespace JQFramework
                                 // queued and before Dispose.
                                 JobFinished(this, new JQEventArgs(job));
                             }
-                            foreach (JQJob startjob in job.StartsOnFinished)
+                            lock (_waiting)
                             {
-                                if (_waiting.Contains(startjob))
+                                foreach (JQJob startjob in job.StartsOnFinished)
                                 {
-                                    _waiting.Remove(startjob);
-                                    _pending.Enqueue(startjob);
+                                    if (_waiting.Contains(startjob))
+                                    {
+                                        _waiting.Remove(startjob);
+                                        _pending.Enqueue(startjob);
+                                    }
                                 }
                             }
                             // Dispose is called here by the scheduler; jobs must not call it
@@ -481,12 +490,15 @@ namespace JQFramework
                             {
                                 JobFailed(this, new JQEventArgs(job));
                             }
-                            foreach (JQJob startjob in job.StartsOnError)
+                            lock (_waiting)
                             {
-                                if (_waiting.Contains(startjob))
+                                foreach (JQJob startjob in job.StartsOnError)
                                 {
-                                    _waiting.Remove(startjob);
-                                    _pending.Enqueue(startjob);
+                                    if (_waiting.Contains(startjob))
+                                    {
+                                        _waiting.Remove(startjob);
+                                        _pending.Enqueue(startjob);
+                                    }
                                 }
                             }
                             job.Dispose();
@@ -513,11 +525,10 @@ namespace JQFramework
                 }
             }
 
-            // Waiting and running entries survive stopping; pending, finished and failed jobs are
+            // Waiting and running entries survive stopping, and so do finished and failed jobs, so
+            // that the next start frees their slots and starts their dependents; pending jobs are
             // discarded.
             _pending.Clear();
-            _finished.Clear();
-            _failed.Clear();
             _stop.Reset();
             _runstatus = JQControllerRunStatus.Stopped;
         }
@@ -529,10 +540,18 @@ namespace JQFramework
             // lost.
             job.Finished += new JQEvent(job_Finished);
             job.Error += new JQEvent(job_Error);
-            job.Init();
-            // An exception thrown by Init or Run is not caught and ends the process as an
-            // unhandled thread exception.
-            job.Run();
+            // An exception thrown by Init or Run fails the job, as CallError would, with the
+            // exception in LastException.
+            try
+            {
+                job.Init();
+                job.Run();
+            }
+            catch (Exception ex)
+            {
+                job.LastException = ex;
+                _failed.Enqueue(job);
+            }
         }
         // Job Error Event Handler
         private void job_Error(object Sender, JQEventArgs e)

@@ -54,17 +54,23 @@ namespace JQFramework.Tests
             TestJob bad = new TestJob { Name = "bad" };
             Exception error = new Exception("broken");
             bad.Body = j => j.Fail(error);
+            TestJob throws = new TestJob { Name = "throws" };
+            Exception thrown = new Exception("thrown");
+            throws.Body = j => { throw thrown; };
 
             controller.ScheduleJob(ok);
             controller.ScheduleJob(bad);
-            Assert.Equal(2, controller.PendingCount);
+            controller.ScheduleJob(throws);
+            Assert.Equal(3, controller.PendingCount);
             controller.Start();
-            TestJob.WaitFor(() => IndexOf("finished ok") >= 0 && IndexOf("failed bad") >= 0);
+            TestJob.WaitFor(() => IndexOf("finished ok") >= 0 && IndexOf("failed bad") >= 0
+                && IndexOf("failed throws") >= 0);
 
             Assert.True(ok.Initialized);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, ok.RunThread);
             Assert.Null(ok.LastException);
             Assert.Same(error, bad.LastException);
+            Assert.Same(thrown, throws.LastException);
             controller.Stop();
         }
 
@@ -134,8 +140,14 @@ namespace JQFramework.Tests
         public void RestartedControllerRunsNewJobs()
         {
             JQController controller = NewController();
+            // One slot: a finished job dropped at Stop would keep it, and its dependent would wait.
+            controller.MaxConcurrent = 1;
             ManualResetEvent gate = new ManualResetEvent(false);
             TestJob slow = Job("slow");
+            TestJob afterSlow = Job("afterSlow");
+            afterSlow.HasDependencies = true;
+            slow.StartsOnFinished.Add(afterSlow);
+            controller.ScheduleJob(afterSlow);
             Action<TestJob> finish = slow.Body;
             slow.Body = j =>
             {
@@ -154,7 +166,7 @@ namespace JQFramework.Tests
 
             controller.Start();
             controller.ScheduleJob(Job("next"));
-            TestJob.WaitFor(() => IndexOf("finished next") >= 0);
+            TestJob.WaitFor(() => IndexOf("finished next") >= 0 && IndexOf("finished afterSlow") >= 0);
             controller.Stop();
         }
 
