@@ -9,7 +9,7 @@ namespace JQFramework
     public class JQControllerStatus
     {
         /// <summary>
-        /// Plain fields for serialization; JQController shown never fills this class.
+        /// Plain fields for serialization; JQController never fills this class.
         /// </summary>
         public JQControllerMode Mode;
         public int MaxConcurrent;

@@ -48,7 +48,7 @@ namespace JQFramework
         /// </summary>
         private bool _hasdependencies;
         /// <summary>
-        /// Defaults to Transferrable, the first enum value; the controller shown never reads it.
+        /// Defaults to Transferrable, the first enum value; the controller never reads it.
         /// </summary>
         private JQJobIsolation _isolation;
 

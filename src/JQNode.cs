@@ -20,11 +20,11 @@ namespace JQFramework
     /// </summary>
     public class JQNodeEventArgs : EventArgs
     {
+        public JQNode Node;
+        public SocketError Error;
         /// <summary>
         /// Left null by the connection events; only a received packet would fill Packet.
         /// </summary>
-        public JQNode Node;
-        public SocketError Error;
         public JQPacket Packet;
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace JQFramework
     public abstract class JQPacket
     {
         /// <summary>
-        /// Both endpoints may be null; nothing shown sets them.
+        /// Both endpoints may be null; nothing in this library sets them.
         /// </summary>
         public IPEndPoint From;
         public IPEndPoint To;
