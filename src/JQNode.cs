@@ -98,14 +98,14 @@ namespace JQFramework
 
             // Always IPv4 TCP, so the endpoint must be an IPv4 address.
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            SocketAsyncEventArgs _args = new SocketAsyncEventArgs();
-            _args.RemoteEndPoint = _endpoint;
-            _args.Completed += new EventHandler<SocketAsyncEventArgs>(socketconnected);
+            SocketAsyncEventArgs args = new SocketAsyncEventArgs();
+            args.RemoteEndPoint = _endpoint;
+            args.Completed += new EventHandler<SocketAsyncEventArgs>(socketconnected);
             // ConnectAsync returns false when it completed synchronously; Completed is then not
             // raised, so socketconnected is called here.
-            if (!_socket.ConnectAsync(_args))
+            if (!_socket.ConnectAsync(args))
             {
-                socketconnected(_socket, _args);
+                socketconnected(_socket, args);
             }
         }
 
@@ -122,12 +122,12 @@ namespace JQFramework
             // The stream is closed before the socket disconnect starts, so no data can be written
             // during the disconnect.
             _stream.Close();
-            SocketAsyncEventArgs _args = new SocketAsyncEventArgs();
-            _args.Completed += new EventHandler<SocketAsyncEventArgs>(socketdisconnected);
+            SocketAsyncEventArgs args = new SocketAsyncEventArgs();
+            args.Completed += new EventHandler<SocketAsyncEventArgs>(socketdisconnected);
             // The same synchronous-completion case applies to DisconnectAsync.
-            if (!_socket.DisconnectAsync(_args))
+            if (!_socket.DisconnectAsync(args))
             {
-                socketdisconnected(_socket, _args);
+                socketdisconnected(_socket, args);
             }
         }
 
