@@ -147,8 +147,7 @@ namespace JQFramework
                 throw new InvalidOperationException("Controller is Running or Paused.");
             }
 
-            ThreadStart del = new ThreadStart(_scheduler);
-            _main = new Thread(del);
+            _main = new Thread(new ThreadStart(_scheduler));
             _main.IsBackground = true;
             _main.SetApartmentState(ApartmentState.MTA);
             _main.Start();
@@ -434,8 +433,7 @@ namespace JQFramework
                             if (_workers.Count < MaxConcurrent)
                             {
                                 JQJob job = _pending.Dequeue();
-                                ParameterizedThreadStart d = new ParameterizedThreadStart(_workprimitive);
-                                Thread t = new Thread(d);
+                                Thread t = new Thread(new ParameterizedThreadStart(_workprimitive));
                                 t.IsBackground = true;
                                 t.SetApartmentState(ApartmentState.MTA);
                                 _workers.Add(t);
